@@ -9,7 +9,6 @@ namespace Dazzle.Streaming
     using System.Net;
     using Dazzle.Model;
     using Dazzle.Install;
-    using Dazzle.Model.Settings;
     using Dazzle.DB;
     using Dazzle.Install.Env;
 

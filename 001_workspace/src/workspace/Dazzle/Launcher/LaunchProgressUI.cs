@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Dazzle.DB;
 using Dazzle.Install;
+using Env = Dazzle.Install.Env;
 
 namespace Dazzle.Launcher
 {

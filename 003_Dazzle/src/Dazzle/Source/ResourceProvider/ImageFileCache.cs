@@ -3,7 +3,6 @@ using System.IO;
 using System.Drawing;
 using System.Collections.Generic;
 
-using DazzleConfig;
 using Dazzle.DB;
 
 /*
@@ -78,7 +77,7 @@ namespace Dazzle.ResourceProvider {
 		static readonly Bitmap noBitmap = new Bitmap(1, 1);
 
 		public static string Put(string key, Image data) {
-			string fileName = Config.ImageCacheDir + "\\" + key;
+			string fileName = Path.Combine(Config.ImageCacheDir, key);
 			string pngFile =  fileName + ".png";		
 
 			lock(cacheLock) 
@@ -118,7 +117,7 @@ namespace Dazzle.ResourceProvider {
 				return Put(key, (Image)null);
 			}
 
-			string fileName = Config.ImageCacheDir + "\\" + key;
+			string fileName = Path.Combine(Config.ImageCacheDir, key);
 			string pngFile = fileName + ".png";
 			
 			lock(cacheLock) {

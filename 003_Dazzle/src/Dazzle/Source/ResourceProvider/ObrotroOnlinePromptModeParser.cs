@@ -1,7 +1,6 @@
 using System.Linq;
 using System.Collections.Generic;
 using Dazzle.Model;
-using DazzleConfig;
 using Dazzle.DB;
 
 namespace Dazzle.ResourceProvider {

@@ -8,7 +8,7 @@ using System.Diagnostics;
 using Dazzle.Model;
 using Dazzle.DB;
 using Dazzle;
-using LaunchUtils;
+using Dazzle.LaunchUtils;
 using System.Runtime.InteropServices;
 using System.Runtime.CompilerServices;
 using Microsoft.Win32;

@@ -21,7 +21,6 @@ using Dazzle.Model.MessageBoxService;
 using System.Threading;
 using Dazzle.DeliveryServicesClient.DeliveryServices.Requests;
 using Dazzle.DeliveryServicesClient.DeliveryServices;
-using Dazzle.CustomMessageBox;
 using Dazzle.Model.Authentication;
 
 namespace Dazzle.Launcher

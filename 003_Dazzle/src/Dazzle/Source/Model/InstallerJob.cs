@@ -1,0 +1,5 @@
+namespace Dazzle.Model {
+	public class InstallerJob {
+		public enum Status { None }
+	}
+}

@@ -1,0 +1,4 @@
+namespace Dazzle.Model {
+	public class SubscriptionData : ISubscriptionData {
+	}
+}

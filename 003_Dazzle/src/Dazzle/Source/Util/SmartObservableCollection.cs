@@ -1,0 +1,6 @@
+using System.Collections.ObjectModel;
+
+namespace Dazzle.Util {
+	public class SmartObservableCollection<T> : ObservableCollection<T> {
+	}
+}
