@@ -23,7 +23,7 @@ namespace Dazzle.Tests {
 	public abstract class TestBase : IDisposable {
 		protected static readonly string StubsDir = FindStubs();
 		protected static readonly string DataDir = Path.Combine(StubsDir, "StoreServer", "data");
-		private static readonly string IconDir = Path.Combine(Path.GetTempPath(), "dazzle-icons-" + Guid.NewGuid());
+		private static readonly string IconDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), "dazzle-icons-" + Guid.NewGuid())).FullName;
 
 		protected readonly string TempDir = Directory.CreateDirectory(Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString())).FullName;
 		protected readonly string StoreURL;
