@@ -37,7 +37,7 @@ namespace Dazzle.ResourceProvider {
             serviceRecordId = key.GetValue("ServiceRecordId") as string;
             configURL = key.GetValue("ConfigURL") as string;
             configuredByAdministator = key.GetValue("ConfiguredByAdministator") as string;
-            enabledByAdmin = (key.GetValue("EnabledByAdmin") as string) != "false";
+            enabledByAdmin = !string.Equals(key.GetValue("EnabledByAdmin") as string, "false", StringComparison.OrdinalIgnoreCase);
             bool enabled;
             enabledUserOverride = bool.TryParse(key.GetValue("EnabledUserOverride") as string, out enabled) ? enabled : (bool?)null;
             ReInitSettings();
