@@ -22,7 +22,7 @@ namespace Dazzle {
 			get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "Obrotro", "Dazzle"); }
 		}
 
-		private static string GetString(string name, string defaultValue) {
+		internal static string GetString(string name, string defaultValue) {
 			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(RegistryKeyName)) {
 				object value = key == null ? null : key.GetValue(name);
 				return value == null ? defaultValue : Convert.ToString(value, CultureInfo.InvariantCulture);

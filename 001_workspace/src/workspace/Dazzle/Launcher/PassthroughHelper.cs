@@ -1,4 +1,3 @@
-using Microsoft.Win32;
 using Dazzle.Model;
 
 namespace Dazzle.Launcher
@@ -11,11 +10,7 @@ namespace Dazzle.Launcher
 	{
 		public string PublishedAppName
 		{
-			get
-			{
-				using (RegistryKey key = Registry.CurrentUser.OpenSubKey(@"Software\Obrotro\Dazzle"))
-					return key == null ? null : key.GetValue("PublishedName") as string;
-			}
+			get { return Config.GetString("PublishedName", null); }
 		}
 
 		public bool IsPassthroughClient
