@@ -20,6 +20,10 @@ namespace Dazzle.Tests {
 			Assert.True(between.CompareTo(new OrderMarker("1")) > 0 && between.CompareTo(new OrderMarker("2")) < 0);
 			Assert.True(new OrderMarker("a").CompareTo(new OrderMarker("ab")) < 0);
 			Assert.True(new OrderMarker("z").CompareTo(OrderMarker.Infinity) < 0);
+			foreach (string last in new[] { "5", "z", "z1" }) {
+				OrderMarker after = OrderMarker.Between(new OrderMarker(last), OrderMarker.Infinity);
+				Assert.True(after.CompareTo(new OrderMarker(last)) > 0 && after.CompareTo(OrderMarker.Infinity) < 0, last + " < " + after);
+			}
 		}
 
 		[Fact]
@@ -103,7 +107,7 @@ namespace Dazzle.Tests {
 			SetValue(settings, "EnableStartMenuFolder", "true");
 			SetValue(settings, "DesktopRoot", "Desk:top");
 			SetValue(settings, "UseDifferentPathsforStartmenuAndDesktop", "true");
-			SetValue(settings, "UseCategoryAsDesktopPath", "true");
+			SetValue(settings, "UseCategoryAsDesktopPath", 1);
 			StoreProvider store = StoreOf(StateWithStore());
 			store.ServiceRecordId = "sr1";
 			StoreResource notepad = DataResource(store, "notepad");

@@ -22,6 +22,16 @@ namespace Dazzle.Tests {
 			return new List<IResource>();
 		}
 
+		/// <summary>A store whose fetch of its list brings no list.</summary>
+		private class NoListStore : StoreProvider {
+			public NoListStore(GlobalState state, RegistryKey key) : base(state, key, null) {
+			}
+
+			protected override IList<IResource> GetResources(bool allowCredUi) {
+				return null;
+			}
+		}
+
 		[Fact]
 		public void StoresAreLoadedFromTheRegistryUnderTheLockdownRules() {
 			SetValue(Sites + "user", "ConfigURL", StoreURL);
@@ -92,6 +102,15 @@ namespace Dazzle.Tests {
 			StoreProvider offline = StoreOf(new GlobalState());
 			Assert.Throws<CommsError>(() => offline.RefreshResources(NoLocal(), RefreshMode.NetworkOnly, false, null));
 			Assert.Equal(LastRefreshStatus.Failure, offline.LastRefreshStatus);
+			using (RegistryKey key = Registry.CurrentUser.OpenSubKey(Sites + store.ID)) {
+				NoListStore noList = new NoListStore(new GlobalState(), key);
+				Assert.Throws<CommsError>(() => noList.RefreshResources(NoLocal(), RefreshMode.NetworkOnly, false, () => throw new CommsError(noList, "refused")));
+			}
+
+			SetDazzle("DisableCacheOfResourceList", 0);
+			Assert.Equal(3, StoreOf(new GlobalState()).EnumRemoteResources(true).Count);
+			SetDazzle("DisableCacheOfResourceList", 1);
+			Assert.Empty(StoreOf(new GlobalState()).EnumRemoteResources(true));
 		}
 
 		[Fact]
@@ -118,6 +137,14 @@ namespace Dazzle.Tests {
 			Assert.Equal(File.ReadAllBytes(Path.Combine(DataDir, "notepad_32.png")), File.ReadAllBytes(notepad.ImageFile32));
 			using (Bitmap icon48 = new Bitmap(notepad.ImageFile48), icon16 = new Bitmap(notepad.ImageFile16)) {
 				Assert.Equal(48, icon48.Width);
+				Assert.Equal(16, icon16.Width);
+			}
+
+			ImageFileCache.Flush();
+			ImageFileCache.Put(ImageFileCache.GetKey(notepad.RID + 48), new Bitmap(48, 48));
+			notepad = (StoreResource)StoreOf(new GlobalState()).EnumRemoteResources(false).First(r => r.RID == notepad.RID);
+			notepad.GetDetailsFromNetworkIfNecessary(Details.Icon16, false);
+			using (Bitmap icon16 = new Bitmap(notepad.ImageFile16)) {
 				Assert.Equal(16, icon16.Width);
 			}
 		}

@@ -30,7 +30,9 @@ namespace Dazzle {
 		}
 
 		private static bool GetBool(string name, bool defaultValue) {
-			return bool.Parse(GetString(name, defaultValue.ToString()));
+			string value = GetString(name, defaultValue.ToString());
+			int number;
+			return int.TryParse(value, out number) ? number != 0 : bool.Parse(value);
 		}
 
 		private static int GetInt(string name, int defaultValue) {

@@ -35,7 +35,9 @@ namespace Dazzle.Model {
 		}
 
 		private static bool GetBool(RegistryKey key, string name) {
-			return string.Equals(GetString(key, name), "true", StringComparison.OrdinalIgnoreCase);
+			string value = GetString(key, name);
+			int number;
+			return int.TryParse(value, out number) ? number != 0 : string.Equals(value, "true", StringComparison.OrdinalIgnoreCase);
 		}
 
 		public bool IsLoaded { get; private set; }

@@ -106,10 +106,11 @@ namespace Dazzle.ResourceProvider {
 				catch(Exception e) 
 				{
 					Tracer.Icon.UninterestingError(e, "Failed to overwrite bitmap");
+					cache.Remove(key);
 				}
 			}
 
-			return pngFile;
+			return null;
 		}
 
 		public static string Put(string key, byte[] pngData) {			
@@ -133,9 +134,10 @@ namespace Dazzle.ResourceProvider {
 					return pngFile;
 				} catch(Exception e) {
 					Tracer.Icon.UninterestingError(e, "Failed to overwrite bitmap");
+					cache.Remove(key);
 				}
 			}
-			return pngFile;
+			return null;
 		}
 
 		public static void Flush() {

@@ -151,7 +151,8 @@ namespace Dazzle.ResourceProvider
 						{
 							GetDetailsFromNetwork(Details.LegacyIcon, allowCredUI);
 							AssertBitsets(IsSet(detailsGot, Details.Icon32) == (icon32file != null));
-							Tracer.Icon.Error("Couldn't get a fallback size 32 image for resource \"{0}\"", RID);
+							if (icon32file == null)
+								Tracer.Icon.Error("Couldn't get a fallback size 32 image for resource \"{0}\"", RID);
 						}
 					}
 
@@ -202,7 +203,7 @@ namespace Dazzle.ResourceProvider
 						{
 							// GetDetails forces an initial network check, so simple force a cache check
 							if (!IsSet(detailsGot, Details.Icon32))
-								GetDetails_ForceCacheCheck(Details.Icon48, false);
+								GetDetails_ForceCacheCheck(Details.Icon32, false);
 
 							if (icon32file != null)
 								using (Bitmap source = new Bitmap(icon32file),
@@ -290,7 +291,7 @@ namespace Dazzle.ResourceProvider
 			catch (Exception e)
 			{
 				Tracer.Icon.Error(e, "ScaleBitmap");
-				return noBitmap;
+				return new Bitmap(1, 1);
 			}
 		}
 

@@ -242,7 +242,7 @@ namespace Dazzle.ResourceProvider {
         public virtual StoreType StoreType { get { return config.HideStore ? StoreType.Hidden : StoreType.Visible; } }
 
         public virtual void Reset(bool clearPersistentCaches) {
-            lastRefreshStatus = LastRefreshStatus.Never;
+            LastRefreshStatus = LastRefreshStatus.Never;
             readFromCache = false;
             readFromNetwork = false;
             LastEnemerationWasPartial = false;
@@ -442,19 +442,19 @@ namespace Dazzle.ResourceProvider {
 
                             network = GetResources(allowCredUi);
 
+                            if (network == null && networkError != null) {
+                                throw networkError;
+                            }
+
                             // Remove disabled apps from the network Resources list
                             // they can exist in the network list because we want to
                             // show the effect these apps made to local machine (DZ-4851)
-                            IList<IResource> disabledApps = network.Where(
+                            IList<IResource> disabledApps = (network ?? new List<IResource>()).Where(
                                 (r) => SubscriptionStateUtils.IsDisabled(r.State)
                                 ).ToList();
                             foreach (var item in disabledApps) {
                                 network.Remove(item);
                                 TraceModule.Trace("Remove disabled app - {0} , from Resources list", item.FriendlyName);
-                            }
-
-                            if (network == null && networkError != null) {
-                                throw networkError;
                             }
 
                             readFromNetwork = true;

@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.IO;
 using System.Linq;
 using System.Net;
@@ -155,9 +156,15 @@ namespace Dazzle.ResourceProvider {
                 case HttpStatusCode.OK:
                     return Encoding.UTF8.GetString(response.Content);
                 case HttpStatusCode.ServiceUnavailable:
+                    // Retry-After is a number of seconds or an HTTP date
+                    string retryAfter = response.Headers["Retry-After"] ?? "0";
+                    int seconds;
+                    if (!int.TryParse(retryAfter, out seconds)) {
+                        seconds = Math.Max(0, (int)(DateTimeOffset.Parse(retryAfter, CultureInfo.InvariantCulture) - DateTimeOffset.UtcNow).TotalSeconds);
+                    }
                     throw new RetryException {
                         retryKey = response.Headers["X-Retry-Key"],
-                        retrySpan = TimeSpan.FromSeconds(int.Parse(response.Headers["Retry-After"] ?? "0"))
+                        retrySpan = TimeSpan.FromSeconds(seconds)
                     };
                 case HttpStatusCode.NotFound:
                     throw new CommsError(this, resourceId + " is unavailable") { ErrorId = "ResourceUnavailable", WasAppRemoved = true };

@@ -48,10 +48,11 @@ namespace Dazzle.ResourceProvider
         {
             int index1 = Symbols.IndexOf(c1);
             int index2 = Symbols.IndexOf(c2);
+            if (index2 < 0) index2 = Symbols.Length; // c2 sorts after all the symbols, as Infinity's "|"
 
             int mid = (index2 - index1 + 1) / 2 + index1;
 
-            return Symbols[mid];
+            return mid < Symbols.Length ? Symbols[mid] : c2;
         }
 
         // these assume that it is an equal length order

@@ -441,6 +441,9 @@ namespace Dazzle.ResourceProvider
 
         private ServerSubscriptionState OverrideStateForRevokeApp(ServerSubscriptionState newServerState)
         {
+            if (newServerState == ServerSubscriptionState.RevokedWhileSubscribed)
+                newServerState = ServerSubscriptionState.Revoked;
+
             if (newServerState != ServerSubscriptionState.Revoked || !State.IsLogicallySubscribed())
             {
                 return newServerState;
