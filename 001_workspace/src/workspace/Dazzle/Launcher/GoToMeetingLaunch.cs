@@ -100,8 +100,8 @@ namespace Dazzle.Launcher
 			Tracer.Launch.Trace("Start GotoMeeting at {0}", goToMeetingFilename);
 
 			try {
-					var process = Process.Start(goToMeetingFilename, cmdline);
-					return process != null;
+					using (var process = Process.Start(goToMeetingFilename, cmdline))
+						return process != null;
 			} catch (Exception e) {
 				Tracer.Launch.Error(e, "Failed to launch");
 				return false;

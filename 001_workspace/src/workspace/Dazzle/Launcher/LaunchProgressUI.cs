@@ -64,18 +64,20 @@ namespace Dazzle.Launcher
 				Action method = () =>
 				{
 							System.Threading.Thread.Sleep(Delay);
-							try
+							lock (launchUIMap)
 							{
-								AppReceiverDLL.CloseProgressNotification(launchBoxId);
-								lock (launchUIMap)
+								if (launchBoxId == 0)
+									return;
+								try
 								{
+									AppReceiverDLL.CloseProgressNotification(launchBoxId);
 									launchUIMap.Remove(launchBoxId);
+									launchBoxId = 0; 
 								}
-								launchBoxId = 0; 
-							}
-							catch (Exception e)
-							{
-								Tracer.Launch.Error(e, "AppReceiverDLL.CloseLaunchBox exception");
+								catch (Exception e)
+								{
+									Tracer.Launch.Error(e, "AppReceiverDLL.CloseLaunchBox exception");
+								}
 							}
 				};
 				Utils.FireAndForget(method);

@@ -365,25 +365,26 @@ namespace Dazzle.Launcher
                     info.RedirectStandardError = true;
                     info.Arguments = args;
 
-                    Process proc = Process.Start(info);
-
-                    if (Config.EnabledDefaultFTAs)
+                    using (Process proc = Process.Start(info))
                     {
-                        // Wait for the user to make a choice
-                        if (proc != null)
-                            proc.WaitForExit(5000);
-
-                        // The FTA data is written to HKEY_CURRENT_USER/Software/Obrotro/Dazzle after the processing of the InstallLite is successfully completed
-                        using (RegistryKey KeyDazzle = Registry.CurrentUser.CreateSubKey(@"Software\Obrotro\Dazzle"))
+                        if (Config.EnabledDefaultFTAs)
                         {
-                            if (KeyDazzle != null)
-                            {
-                                string shortcutPath = (string)KeyDazzle.GetValue("FTAShortcut", null);
+                            // Wait for the user to make a choice
+                            if (proc != null)
+                                proc.WaitForExit(5000);
 
-                                if (shortcutPath != null)
+                            // The FTA data is written to HKEY_CURRENT_USER/Software/Obrotro/Dazzle after the processing of the InstallLite is successfully completed
+                            using (RegistryKey KeyDazzle = Registry.CurrentUser.CreateSubKey(@"Software\Obrotro\Dazzle"))
+                            {
+                                if (KeyDazzle != null)
                                 {
-                                    //registry has been created during this session by the installLite app now create the new default using the installFTA function
-                                    InstallUtils.CreateDefaultFileTypeAssociation(ext, shortcutPath);
+                                    string shortcutPath = (string)KeyDazzle.GetValue("FTAShortcut", null);
+
+                                    if (shortcutPath != null)
+                                    {
+                                        //registry has been created during this session by the installLite app now create the new default using the installFTA function
+                                        InstallUtils.CreateDefaultFileTypeAssociation(ext, shortcutPath);
+                                    }
                                 }
                             }
                         }
@@ -675,7 +676,7 @@ namespace Dazzle.Launcher
                 }
                 else if (results.Contains(LaunchResult.PassthroughClientError))
                 {
-                    string message = String.Format(CommonResource.LaunchCurrentDesktop, optResource.FriendlyName);
+                    string message = String.Format(CommonResource.LaunchCurrentDesktop, optResource != null ? optResource.FriendlyName : obrotroId);
                     MessageBoxProvider.ShowTopMost(message, MessageBoxButton.OK, MessageBoxImage.Exclamation);
                 }
                 else if (results.Contains(LaunchResult.SessionLimitExceeded))
@@ -688,7 +689,7 @@ namespace Dazzle.Launcher
                     if (Config.AskToRemoveResourcesOnLaunch)
                     {
                         MessageBoxResult result = MessageBoxProvider.Show(
-                            String.Format(CommonResource.LaunchFailedAppUnavailableRemove, optResource.FriendlyName),
+                            String.Format(CommonResource.LaunchFailedAppUnavailableRemove, optResource != null ? optResource.FriendlyName : obrotroId),
                             MessageBoxButton.YesNo, MessageBoxImage.Exclamation);
                         if (result == MessageBoxResult.Yes)
                             return LaunchStatus.FailedRemoveResource;
@@ -696,7 +697,7 @@ namespace Dazzle.Launcher
                     else
                     {
                         MessageBoxProvider.Show(
-                            String.Format(CommonResource.LaunchFailedAppUnavailable, optResource.FriendlyName),
+                            String.Format(CommonResource.LaunchFailedAppUnavailable, optResource != null ? optResource.FriendlyName : obrotroId),
                             MessageBoxButton.OK, MessageBoxImage.Exclamation);
                     }
                 }
