@@ -132,15 +132,16 @@ namespace Dazzle.Streaming
                     {
                         HttpWebRequest profileRequest = (HttpWebRequest)WebRequest.Create(profilePath);
                         Utils.UpdateUserAgent(profileRequest, false);
-                        HttpWebResponse profileResponse = (HttpWebResponse)profileRequest.GetResponse();
-
-                        if (profileResponse.StatusCode != HttpStatusCode.OK)
+                        using (HttpWebResponse profileResponse = (HttpWebResponse)profileRequest.GetResponse())
                         {
-                            throw new Exception("GetVersion: HTTP error: " + profileResponse.StatusCode);
-                        }
+                            if (profileResponse.StatusCode != HttpStatusCode.OK)
+                            {
+                                throw new Exception("GetVersion: HTTP error: " + profileResponse.StatusCode);
+                            }
 
-                        doc.Load(profileResponse.GetResponseStream());
-                        profileResponse.Close();
+                            doc.Load(profileResponse.GetResponseStream());
+                            profileResponse.Close();
+                        }
                     }
                     else
                     {
@@ -149,6 +150,8 @@ namespace Dazzle.Streaming
                 }
                 catch (Exception e)
                 {
+                    // an error status comes as a WebException that holds the response
+                    (e as WebException)?.Response?.Close();
                     Tracer.Rade.Error(e, "Profile load failed for {0}", profilePath);
                     return -1;
                 }
