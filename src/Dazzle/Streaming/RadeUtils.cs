@@ -311,10 +311,10 @@ namespace Dazzle.Streaming
         private static RadeOSCode GetLocalOSCode(out int servicePack)
         {
             // Check the OS Version
-            bool isWinStub;
-            OsUtils.GetExtendedOSInfo(out isWinStub, out servicePack);
+            bool isWorkstation;
+            OsUtils.GetExtendedOSInfo(out isWorkstation, out servicePack);
             bool is64Bit = OsUtils.Is64BitMachine();
-            Tracer.Rade.Trace("LocalOS (Raw) OS = {0}:{1} isWS={2} sp={3} 64bit={4}", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, isWinStub, servicePack, is64Bit);
+            Tracer.Rade.Trace("LocalOS (Raw) OS = {0}:{1} isWS={2} sp={3} 64bit={4}", Environment.OSVersion.Version.Major, Environment.OSVersion.Version.Minor, isWorkstation, servicePack, is64Bit);
             RadeOSCode ret;
             if (Environment.OSVersion.Version.Major == 5)
             {
@@ -349,7 +349,7 @@ namespace Dazzle.Streaming
             {
                 if (Environment.OSVersion.Version.Minor == 1)
                 {
-                    if (isWinStub)
+                    if (isWorkstation)
                     {
                         if (is64Bit)
                         {
@@ -375,7 +375,7 @@ namespace Dazzle.Streaming
                 }
                 else
                 {
-                    if (isWinStub)
+                    if (isWorkstation)
                     {
                         if (is64Bit)
                         {
@@ -401,7 +401,7 @@ namespace Dazzle.Streaming
             }
             else if (Environment.OSVersion.Version.Major > 6)
             {
-                if (isWinStub)
+                if (isWorkstation)
                 {
                     if (is64Bit)
                     {

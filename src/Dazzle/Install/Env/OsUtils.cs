@@ -11,12 +11,12 @@ namespace Dazzle.Install.Env {
 		}
 
 		/// <summary>
-		/// isWinStub: a workstation (not a server) system; servicePack: the number of the service pack, else 0.
+		/// isWorkstation: a workstation (not a server) system; servicePack: the number of the service pack, else 0.
 		/// </summary>
-		public static void GetExtendedOSInfo(out bool isWinStub, out int servicePack) {
+		public static void GetExtendedOSInfo(out bool isWorkstation, out int servicePack) {
 			using (RegistryKey key = Registry.LocalMachine.OpenSubKey(@"SYSTEM\CurrentControlSet\Control\ProductOptions")) {
 				string productType = key == null ? null : key.GetValue("ProductType") as string;
-				isWinStub = productType != "ServerNT" && productType != "LanmanNT";
+				isWorkstation = productType != "ServerNT" && productType != "LanmanNT";
 			}
 			string digits = new string(Environment.OSVersion.ServicePack.Where(char.IsDigit).ToArray());
 			servicePack = digits.Length == 0 ? 0 : int.Parse(digits);
