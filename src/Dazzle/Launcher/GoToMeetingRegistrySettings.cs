@@ -39,11 +39,11 @@ namespace Dazzle.Launcher
 		/// </summary>
 		public static ExecutableData GetUninstallProgram()
 		{
-			var uninstallString = GetUinstallString();
+			var uninstallString = GetUninstallString();
 			return uninstallString != null ? ParseUninstallString(uninstallString) : null;
 		}
 
-		private static String GetUinstallString()
+		private static String GetUninstallString()
 		{
 			using (var subKey = Registry.CurrentUser.OpenSubKey(GoToMeetingRegistrySettings.GO_TO_MEETING_INSTALL_REGISTRY_KEY))
 			{

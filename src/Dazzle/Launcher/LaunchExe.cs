@@ -72,7 +72,7 @@ namespace Dazzle.Launcher
         [System.Runtime.InteropServices.DllImport("mpr.dll", EntryPoint = "WNetGetConnection", CharSet = System.Runtime.InteropServices.CharSet.Auto, SetLastError = true)]
         public static extern int WNetGetConnection([System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPTStr)]string localName, [System.Runtime.InteropServices.MarshalAs(System.Runtime.InteropServices.UnmanagedType.LPTStr)]StringBuilder remoteName, ref int length);
 
-        private static bool ISUNCFetureEnabled()
+        private static bool IsUNCFeatureEnabled()
         {
             // Disable CDM if the UNCEnabled is off in the registry.
             bool bEnabled = true;
@@ -109,7 +109,7 @@ namespace Dazzle.Launcher
                 }
             }
 
-            Tracer.Launch.Trace("ISUNCFetureEnabled {0}", bEnabled);
+            Tracer.Launch.Trace("IsUNCFeatureEnabled {0}", bEnabled);
 
             return bEnabled;
         }
@@ -495,7 +495,7 @@ namespace Dazzle.Launcher
                         optResource.IsLaunching = false;
                     return LaunchStatus.Failed;
                 }
-                if (appCommandLine != null && !ISUNCFetureEnabled() && !IsNativeMappingEnabled() && appCommandLine.Length >= 1)
+                if (appCommandLine != null && !IsUNCFeatureEnabled() && !IsNativeMappingEnabled() && appCommandLine.Length >= 1)
                 {
                     CheckAndAdjustCDMPath(ref appCommandLine);
                     Tracer.Launch.Trace("New Path {0}", appCommandLine);

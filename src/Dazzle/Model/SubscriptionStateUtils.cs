@@ -5,16 +5,16 @@ namespace Dazzle.Model {
 				&& (s & SubscriptionState.Unsubscribing) == 0;
 		}
 
-		public static bool IsATranssitionState(this SubscriptionState s) {
+		public static bool IsATransitionState(this SubscriptionState s) {
 			return (s & (SubscriptionState.Subscribing | SubscriptionState.Unsubscribing)) != 0;
 		}
 
 		public static bool CanSubscribe(this SubscriptionState s) {
-			return !s.IsLogicallySubscribed() && !s.IsATranssitionState();
+			return !s.IsLogicallySubscribed() && !s.IsATransitionState();
 		}
 
 		public static bool CanUnsubscribe(this SubscriptionState s) {
-			return s.IsLogicallySubscribed() && !s.IsATranssitionState();
+			return s.IsLogicallySubscribed() && !s.IsATransitionState();
 		}
 
 		public static bool IsRemovedFromProvider(this SubscriptionState s) {

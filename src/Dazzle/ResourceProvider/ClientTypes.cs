@@ -53,7 +53,7 @@ namespace Dazzle.ResourceProvider {
         public string ToExtensionClientTypes(bool supportsOffline)
         {
 			IList<string> str = ToInstallerClientTypes(supportsOffline);
-			return ListToCommaSeperatedString(str);
+			return ListToCommaSeparatedString(str);
 		}
 
 		/// <summary>
@@ -85,7 +85,7 @@ namespace Dazzle.ResourceProvider {
 			return cts;
 		}
 
-		static string ListToCommaSeperatedString(IList<string> str){
+		static string ListToCommaSeparatedString(IList<string> str){
 			StringBuilder sb = new StringBuilder();
 			for (int i = 0; i < str.Count; i++) {
 				if (i != 0)	{
@@ -97,7 +97,7 @@ namespace Dazzle.ResourceProvider {
 		}
 
 		public override string ToString(){
-			return ListToCommaSeperatedString(this);
+			return ListToCommaSeparatedString(this);
 		}
 
 		public override bool Equals(object obj) {

@@ -25,7 +25,7 @@ namespace Dazzle.ResourceProvider {
 
         protected ProviderSettings config;
 
-        #region Constsructors
+        #region Constructors
 
         protected ProviderBase(IGlobalState mstate, RegistryKey key, TraceModule tracer)
             : this(mstate, LiveRegistryKey.Wrap(key), tracer) {
@@ -245,7 +245,7 @@ namespace Dazzle.ResourceProvider {
             LastRefreshStatus = LastRefreshStatus.Never;
             readFromCache = false;
             readFromNetwork = false;
-            LastEnemerationWasPartial = false;
+            LastEnumerationWasPartial = false;
             LastRefreshTime = DateTime.MinValue;
             if (clearPersistentCaches) {
                 InvalidateCacheFile();
@@ -277,7 +277,7 @@ namespace Dazzle.ResourceProvider {
                 XmlDocument doc = new XmlDocument();
                 XmlElement root = doc.CreateElement("resources");
                 root.SetAttribute("version", currentVersion);
-                if (LastEnemerationWasPartial) {
+                if (LastEnumerationWasPartial) {
                     root.SetAttribute("partial", "true");
                 }
                 if (SupportsSubscription) {
@@ -335,9 +335,9 @@ namespace Dazzle.ResourceProvider {
                 }
                 if (root.HasAttribute("partial") &&
                     root.GetAttribute("partial").Equals("true", StringComparison.OrdinalIgnoreCase)) {
-                    LastEnemerationWasPartial = true;
+                    LastEnumerationWasPartial = true;
                 } else {
-                    LastEnemerationWasPartial = false;
+                    LastEnumerationWasPartial = false;
                 }
                 if (root.HasAttribute("supportsSubscription") &&
                     root.GetAttribute("supportsSubscription").Equals("true", StringComparison.OrdinalIgnoreCase)) {
@@ -523,10 +523,10 @@ namespace Dazzle.ResourceProvider {
                             MergeLocalResource(matchingRemote, l);
                         } else {
                             TraceModule.Trace("LocalResource {0} has no match on network. mode={1} err={2} s={3} p={4}",
-                                        l, networkMode, lastError, this.lastRefreshStatus, LastEnemerationWasPartial);
+                                        l, networkMode, lastError, this.lastRefreshStatus, LastEnumerationWasPartial);
 
                             // The resource has gone / or we're offline... perhaps it was in the cache 
-                            if (lastError == null && this.LastEnemerationWasPartial == false && networkMode == RefreshMode.NetworkOnly) {
+                            if (lastError == null && this.LastEnumerationWasPartial == false && networkMode == RefreshMode.NetworkOnly) {
                                 ResourceSubscriptionStateUtils.SetFlag(l, SubscriptionState.ClientSideBroken);
                             } else if (this.Enabled) {
                                 ResourceSubscriptionStateUtils.ClearFlag(l, SubscriptionState.DisabledByAdmin);
@@ -627,7 +627,7 @@ namespace Dazzle.ResourceProvider {
                     throw lastError;
                 }
 
-                if (LastEnemerationWasPartial) {
+                if (LastEnumerationWasPartial) {
                     TraceModule.CallCompletedWithError("Partial Enumeration");
                 } else {
                     ProblemReporter.CallComplete();
@@ -671,7 +671,7 @@ namespace Dazzle.ResourceProvider {
                                     Tracer.DServices.Error(e, "(Sync) Failed to unsubscribe to {0}", r.RID);
                                 }
                             } else {
-                                if (LastEnemerationWasPartial) {
+                                if (LastEnumerationWasPartial) {
                                     Tracer.Install.Trace("Provider enumeration was partial, keep entry for later");
                                     // Possible that the resource exists but we didn't see it in the retrieved list
                                 } else {
@@ -721,7 +721,7 @@ namespace Dazzle.ResourceProvider {
 
         }
 
-        public bool LastEnemerationWasPartial
+        public bool LastEnumerationWasPartial
         {
             get;
             protected set;
@@ -843,7 +843,7 @@ namespace Dazzle.ResourceProvider {
                 rr.DisplayOrder = ll.DisplayOrder;
             }
             // Subscription in progress
-            if (SubscriptionStateUtils.IsATranssitionState(rr.State) == false &&
+            if (SubscriptionStateUtils.IsATransitionState(rr.State) == false &&
                 SubscriptionStateUtils.IsLogicallySubscribed(rr.State) == false &&
                 SubscriptionStateUtils.IsLogicallySubscribed(ll.State)) {
                 rr.State |= ll.State;

@@ -574,7 +574,7 @@ namespace Dazzle.ResourceProvider
             var newVersion_ = newVersion as ResourceBase;
             if (newVersion_ == null) return;
 
-            if (State.IsATranssitionState() == false) this.State = newVersion_.State;
+            if (State.IsATransitionState() == false) this.State = newVersion_.State;
 
             this.localRegistryKey = newVersion_.localRegistryKey;
             this.LocalThumbprint = newVersion_.LocalThumbprint;

@@ -534,23 +534,23 @@ namespace Dazzle.Streaming
         /// Get Offline App Data.
         /// </summary>
         /// <param name="RID"></param>
-        /// <param name="profleLocation"></param>
+        /// <param name="profileLocation"></param>
         /// <param name="initialApp"></param>
         /// <param name="friendlyName"></param>
         /// <returns>Offline App Data</returns>
-        public static bool GetOfflineAppData(string RID, out string profleLocation,
+        public static bool GetOfflineAppData(string RID, out string profileLocation,
                                              out string initialApp, out string friendlyName)
         {
             Dictionary<ustring, OfflineAppData> offlineApps = RadeUtils.GetOfflineStatus();
 
             if (offlineApps.TryGetValue(new ustring(RID), out OfflineAppData packageFiles))
             {
-                profleLocation = GetProfilePath(packageFiles.LocalPackageFolder);
+                profileLocation = GetProfilePath(packageFiles.LocalPackageFolder);
                 initialApp = packageFiles.InitialApp;
                 friendlyName = packageFiles.FriendlyName;
                 return true;
             }
-            profleLocation = null; initialApp = null; friendlyName = null;
+            profileLocation = null; initialApp = null; friendlyName = null;
             return false;
         }
 
