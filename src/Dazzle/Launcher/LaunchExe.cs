@@ -80,8 +80,8 @@ namespace Dazzle.Launcher
 
             try
             {
-                uint lResult = RegOpenKeyEx((UIntPtr)HKEY_LOCAL_MACHINE, "Software\\Obrotro\\UncLinks", 0, (int)Reg.QueryValue | (int)Reg.WOW64_64Key, out hKey);
-                if (lResult != ((uint)(0)))
+                uint lResult = RegOpenKeyEx(HKEY_LOCAL_MACHINE, "Software\\Obrotro\\UncLinks", 0, (int)Reg.QueryValue | (int)Reg.WOW64_64Key, out hKey);
+                if (lResult != 0)
                 {
                     // Can't open the Unc regkey
                     return bEnabled;
@@ -90,14 +90,13 @@ namespace Dazzle.Launcher
                 // Query the UNCEnabled key
                 int returnKind = 0;
                 int sizeOfValue = 5;
-                byte[] returnBuffer = new byte[5];
+                byte[] returnBuffer = new byte[sizeOfValue];
 
                 RegQueryValueEx(hKey, "UNCEnabled", IntPtr.Zero, out returnKind, returnBuffer, ref sizeOfValue);
-                if (returnKind == ((int)Microsoft.Win32.RegistryValueKind.DWord))
+                if (returnKind == (int)RegistryValueKind.DWord)
                 {
-                    int val = 0;
-                    val = returnBuffer[0] | returnBuffer[1] << 8 | returnBuffer[2] << 16 | returnBuffer[3] << 24;
-                    bEnabled = val == 0 ? false : true;
+                    int val = returnBuffer[0] | returnBuffer[1] << 8 | returnBuffer[2] << 16 | returnBuffer[3] << 24;
+                    bEnabled = val != 0;
                 }
             }
             finally
@@ -123,7 +122,7 @@ namespace Dazzle.Launcher
             {
                 // Make sure the NativeMapping key is false
                 uint retValue = RegOpenKeyEx(HKEY_LOCAL_MACHINE, "Software\\Obrotro\\ICA Client\\Engine\\Configuration\\Advanced\\Modules\\ClientDrive", 0, (int)Reg.QueryValue | (int)Reg.WOW64_32Key, out regHandle);
-                if (retValue != ((uint)(0)))
+                if (retValue != 0)
                 {
                     // Can't open the ClientDrive regkey so assume false
                     return bEnabled;
@@ -187,7 +186,7 @@ namespace Dazzle.Launcher
 
             // Replace the drive used to launch with the original drive letter for CDM
             char drive = CdmGetOriginalDrive(filePath[0]);
-            if (drive != (char)('0'))
+            if (drive != '0')
             {
                 filePath = drive + filePath.Substring(1);
             }
@@ -434,15 +433,15 @@ namespace Dazzle.Launcher
             get { return System.Threading.Thread.VolatileRead(ref launchCount) > 0; }
         }
 
-        private static Encoding GetEncodingFromContentType(string _strToParse)
+        private static Encoding GetEncodingFromContentType(string contentType)
         {
             Encoding retEncoding = Encoding.UTF8;
 
-            string[] intermRetEncoding = _strToParse.Split(';');
+            string[] parameters = contentType.Split(';');
 
-            foreach (string ss in intermRetEncoding)
+            foreach (string parameter in parameters)
             {
-                string[] pairs = ss.Split('=');
+                string[] pairs = parameter.Split('=');
 
                 if ((pairs.Length == 2) && (pairs[0].Trim().ToLower() == "charset"))
                 {
@@ -874,9 +873,8 @@ namespace Dazzle.Launcher
 
             internal override LaunchResult DoLaunch(IProvider store, IGlobalState state, string obrotroId, string appCommandLine)
             {
-                string runId = Id;
                 if (store != null)
-                    return RadeLaunch.LaunchOnline(store, runId, obrotroId, appCommandLine);
+                    return RadeLaunch.LaunchOnline(store, Id, obrotroId, appCommandLine);
                 return LaunchResult.CouldNotFindStore;
             }
         }
@@ -887,18 +885,17 @@ namespace Dazzle.Launcher
 
             internal override LaunchResult DoLaunch(IProvider store, IGlobalState state, string obrotroId, string appCommandLine)
             {
-                string runId = Id;
                 if (Config.TreatOfflineAppsAsOnline)
                 {
                     Tracer.Launch.Trace("Downgrade OfflineRade to OnlineRade");
-                    string id = ResourceUtils.IdWithinProviderFromRID(runId);
+                    string id = ResourceUtils.IdWithinProviderFromRID(Id);
                     if (store != null)
                         return RadeLaunch.LaunchOnline(store, id, obrotroId, appCommandLine);
                     return LaunchResult.CouldNotFindStore;
                 }
                 else
                 {
-                    return RadeLaunch.LaunchOffline(runId, appCommandLine);
+                    return RadeLaunch.LaunchOffline(Id, appCommandLine);
                 }
             }
         }
@@ -939,10 +936,9 @@ namespace Dazzle.Launcher
                         if (response.Status == System.Net.HttpStatusCode.OK)
                         {
                             // Branch for API response
-                            string coding = response.ContentType.ToString();
-                            Encoding DefaultRequestEncoding = GetEncodingFromContentType(coding);
+                            Encoding encoding = GetEncodingFromContentType(response.ContentType);
 
-                            StreamReader sr = new StreamReader(new MemoryStream(response.Content), DefaultRequestEncoding);
+                            StreamReader sr = new StreamReader(new MemoryStream(response.Content), encoding);
                             finalUrl = sr.ReadToEnd();
 
                             Tracer.Launch.Trace(TraceKind.Info, "Content SSO replacement url is: " + finalUrl);
@@ -1006,12 +1002,12 @@ namespace Dazzle.Launcher
                                             last = info.DisplayName.Substring(spaceIndex + 1);
                                         }
 
-                                        finalUrl = addArg(finalUrl, "first_name", first);
-                                        finalUrl = addArg(finalUrl, "last_name", last);
+                                        finalUrl = AddArg(finalUrl, "first_name", first);
+                                        finalUrl = AddArg(finalUrl, "last_name", last);
                                     }
                                     if (!string.IsNullOrEmpty(info.EmailAddress))
                                     {
-                                        finalUrl = addArg(finalUrl, "email", info.EmailAddress);
+                                        finalUrl = AddArg(finalUrl, "email", info.EmailAddress);
                                     }
                                 }
                             }
@@ -1023,9 +1019,9 @@ namespace Dazzle.Launcher
 
                         AssemblyName receiverAssemblyName = Assembly.GetEntryAssembly().GetName();
 
-                        finalUrl = addArg(finalUrl, "source[OS]", Environment.OSVersion.VersionString);
-                        finalUrl = addArg(finalUrl, "source[Computer Name]", Environment.MachineName);
-                        finalUrl = addArg(finalUrl, "source[Receiver]", receiverAssemblyName.Version.ToString());
+                        finalUrl = AddArg(finalUrl, "source[OS]", Environment.OSVersion.VersionString);
+                        finalUrl = AddArg(finalUrl, "source[Computer Name]", Environment.MachineName);
+                        finalUrl = AddArg(finalUrl, "source[Receiver]", receiverAssemblyName.Version.ToString());
                     }
                 }
 
@@ -1068,7 +1064,7 @@ namespace Dazzle.Launcher
                     && (uri.Scheme == Uri.UriSchemeHttp || uri.Scheme == Uri.UriSchemeHttps);
             }
 
-            private static string addArg(string url, string name, string value)
+            private static string AddArg(string url, string name, string value)
             {
                 name = HttpUtility.UrlEncode(name);
                 value = HttpUtility.UrlEncode(value);
