@@ -748,13 +748,13 @@ namespace Dazzle.ResourceProvider {
         }
 
         private static List<string> BuildCategoryList(IEnumerable<IResource> resourceList) {
-            var k1 = resourceList.SelectMany(
+            var publishedCategories = resourceList.SelectMany(
                         r => r.PublishedCategories,
                         (r, c) => c
                     );
 
             IDictionary<string, object> dictionary = new Dictionary<string, object>();
-            foreach (string a in k1) {
+            foreach (string a in publishedCategories) {
                 if (a == null || dictionary.ContainsKey(a)) {
                     continue;
                 }
@@ -771,9 +771,9 @@ namespace Dazzle.ResourceProvider {
                     }
                 }
             }
-            List<string> k2 = new List<string>(dictionary.Keys);
-            k2.Sort();
-            return k2;
+            List<string> sorted = new List<string>(dictionary.Keys);
+            sorted.Sort();
+            return sorted;
         }
 
         class StringComparer : IComparer<string> {
