@@ -93,7 +93,7 @@ namespace Dazzle.ResourceProvider
             SubscriptionResponseReason = Utils.GetChildByTagName(e, "SubscriptionResponseReason").InnerText;
 
             XmlElement r = Utils.GetChildByTagName(e, "resourceType");
-            _resourceType = (ResourceType)(Enum.Parse(typeof(ResourceType), r.InnerText));
+            _resourceType = (ResourceType)Enum.Parse(typeof(ResourceType), r.InnerText);
 
             string recommendedStr = Utils.GetChildByTagName(e, "RecommendedMode").InnerText;
             this.startmenufolder = Utils.GetChildByTagName(e, "startmenupath").InnerText;
@@ -122,7 +122,7 @@ namespace Dazzle.ResourceProvider
 
             if ((el = Utils.GetChildByTagName(e, "LaunchCommandLine")) != null)
             {
-                LaunchCommandLine = Convert.ToString(el.InnerText);
+                LaunchCommandLine = el.InnerText;
             }
 
             if ((el = Utils.GetChildByTagName(e, "Keywords")) != null)
@@ -207,7 +207,7 @@ namespace Dazzle.ResourceProvider
 
                 if (!this.state.IsLogicallySubscribed())
                 {
-                    if (supportsOfflineUseOverride.HasValue == true)
+                    if (supportsOfflineUseOverride.HasValue)
                     {
                         supportsOfflineUseOverride = null;
                         block.NotifyPropertyChanged("SupportsOfflineUse");
@@ -638,9 +638,7 @@ namespace Dazzle.ResourceProvider
                     using (RegistryKey rkey = Registry.CurrentUser.OpenSubKey(@"Software\Microsoft\Windows\CurrentVersion\Uninstall"))
                         if (rkey != null)
                         {
-                            var ss = rkey.GetSubKeyNames();
-
-                            foreach (var s in ss)
+                            foreach (var s in rkey.GetSubKeyNames())
                             {
                                 using (RegistryKey x = rkey.OpenSubKey(s))
                                 {

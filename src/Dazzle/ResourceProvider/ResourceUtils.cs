@@ -52,15 +52,13 @@ namespace Dazzle.ResourceProvider
 		{
 			string path = uri.AbsolutePath;
 
-			bool result =
+			return
 				path.EndsWith("/resources/v2") ||
 				path.EndsWith("/resources/v2/") ||
 				path.EndsWith("/resources/v1") ||
 				path.EndsWith("/resources/v1/") ||
 				path.EndsWith("/resourceswithautoprovision/v2") ||
 				path.EndsWith("/resourceswithautoprovision/v2/");
-
-			return result;
 		}
 
 		public static string RelativePathUnderProgramsMenu(this IResource resource)
@@ -68,7 +66,7 @@ namespace Dazzle.ResourceProvider
 			string path = resource.Provider.Settings.StartMenuRootUnderPrograms ?? "";
 			if (resource.Provider.Settings.UseCategoryAsStartMenuPath)
 			{
-				string firstCategory = resource.PublishedCategories.FirstOrDefault<string>();
+				string firstCategory = resource.PublishedCategories.FirstOrDefault();
 				if (firstCategory != null)
 					path = Utils.CombinePaths(path, firstCategory);
 			}
@@ -87,7 +85,7 @@ namespace Dazzle.ResourceProvider
 			{
 				if (resource.Provider.Settings.UseCategoryAsStartMenuPath)
 				{
-					string firstCategory = resource.PublishedCategories.FirstOrDefault<string>();
+					string firstCategory = resource.PublishedCategories.FirstOrDefault();
 					if (firstCategory != null)
 						path = Utils.CombinePaths(path, firstCategory);
 				}
@@ -96,7 +94,7 @@ namespace Dazzle.ResourceProvider
 			{
 				if (resource.Provider.Settings.UseCategoryAsDesktopPath)
 				{
-					string firstCategory = resource.PublishedCategories.FirstOrDefault<string>();
+					string firstCategory = resource.PublishedCategories.FirstOrDefault();
 					if (firstCategory != null)
 						path = Utils.CombinePaths(path, firstCategory);
 				}
@@ -110,8 +108,8 @@ namespace Dazzle.ResourceProvider
 		/// </summary>
 		public static void ClearLaunchAfterDelay(this IResource resource, Dispatcher dispatcher, TimeSpan delay)
 		{
-			System.Windows.Threading.DispatcherTimer t = new System.Windows.Threading.DispatcherTimer(
-				System.Windows.Threading.DispatcherPriority.Input, dispatcher);
+			DispatcherTimer t = new DispatcherTimer(
+				DispatcherPriority.Input, dispatcher);
 			t.Tick += delegate { resource.IsLaunching = false; t.Stop(); };
 			t.Interval = delay;
 			t.Start();
@@ -173,7 +171,7 @@ namespace Dazzle.ResourceProvider
 					using (RegistryKey storekey = key.OpenSubKey(subKey))
 					{
 						IProvider provider = LoadProvider(state, storekey, includeInvalidStores);
-						if (provider != null && (provider.Enabled || (!provider.Enabled && includeDisabledFarms == true)))
+						if (provider != null && (provider.Enabled || (!provider.Enabled && includeDisabledFarms)))
 							list.Add(provider);
 					}
 				}

@@ -34,8 +34,7 @@ namespace Dazzle.Streaming
         internal static int GetLocalVersion(IResource resource)
         {
             // This method returns the version of the instance of the resource on the machine.
-            Dictionary<ustring, OfflineAppData> info = GetOfflineAppData();
-            return GetLocalVersion(resource, info, false);
+            return GetLocalVersion(resource, GetOfflineAppData(), false);
         }
 
         internal static int GetLocalVersion(IResource resource, Dictionary<ustring, OfflineAppData> offlineInfo, bool fromCache)
@@ -493,20 +492,14 @@ namespace Dazzle.Streaming
 
                     fetchedOfflineAppData.Percentage = (int)offlineApp.dwDownloadPercent;
 
-                    IntPtr browserNameUnicodePtr = offlineApp.pszBrowserName;
-                    fetchedOfflineAppData.Rid = new ustring(Marshal.PtrToStringUni(browserNameUnicodePtr));
-
-                    IntPtr packageLocationPtr = offlineApp.pszPkgLocation;
-                    fetchedOfflineAppData.LocalPackageFolder = Marshal.PtrToStringUni(packageLocationPtr);
+                    fetchedOfflineAppData.Rid = new ustring(Marshal.PtrToStringUni(offlineApp.pszBrowserName));
+                    fetchedOfflineAppData.LocalPackageFolder = Marshal.PtrToStringUni(offlineApp.pszPkgLocation);
 
                     fetchedOfflineAppData.LicenseDaysLeft = (int)offlineApp.dwLicenseDaysLeft;
                     fetchedOfflineAppData.LicensePeriod = (int)offlineApp.dwLicensePeriod;
 
-                    IntPtr initialAppPtr = offlineApp.pszInitialApp;
-                    fetchedOfflineAppData.InitialApp = Marshal.PtrToStringUni(initialAppPtr);
-
-                    IntPtr friendlyNamePtr = offlineApp.pszFriendlyName;
-                    fetchedOfflineAppData.FriendlyName = Marshal.PtrToStringUni(friendlyNamePtr);
+                    fetchedOfflineAppData.InitialApp = Marshal.PtrToStringUni(offlineApp.pszInitialApp);
+                    fetchedOfflineAppData.FriendlyName = Marshal.PtrToStringUni(offlineApp.pszFriendlyName);
 
                     offlineApps.Add(fetchedOfflineAppData.Rid, fetchedOfflineAppData);
 
