@@ -25,7 +25,7 @@ namespace Dazzle.ResourceProvider {
 
 		}
 
-		public Dazzle.Model.JobType Job {
+		public JobType Job {
 			get { return JobType.DB; }
 		}
 

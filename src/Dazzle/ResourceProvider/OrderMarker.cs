@@ -4,7 +4,7 @@ namespace Dazzle.ResourceProvider
 {
     public class OrderMarker: IComparable<OrderMarker>, IComparable
     {
-        const char zerochar = '0';
+        const char zeroChar = '0';
         const char oneChar = '1';
         const string Symbols = "0123456789ABCDEFGHIJKLMNOPQRSTUVWXYZabcdefghijklmnopqrstuvwxyz";
 
@@ -104,11 +104,11 @@ namespace Dazzle.ResourceProvider
                 }
                 else
                 {
-                    c1 = zerochar;
-                    addTheseBuffZeros += zerochar;
+                    c1 = zeroChar;
+                    addTheseBuffZeros += zeroChar;
                 }
 
-                char c2 = (ind < o2StrLen) ? o2[ind] : zerochar;
+                char c2 = (ind < o2StrLen) ? o2[ind] : zeroChar;
 
                 // if it's different, find the mid point in the alpha table between them
                 // we know that c1 < c2
@@ -145,7 +145,7 @@ namespace Dazzle.ResourceProvider
                         }
                         else
                         {
-                            c1 = zerochar;
+                            c1 = zeroChar;
                         }
 
                         if (c1 == highChar)

@@ -78,7 +78,7 @@ namespace Dazzle.ResourceProvider
 		/// <summary>
 		/// The "id" used to uniquely identify this image in the disk cache
 		/// </summary>
-		protected abstract string iconKey(Details type);
+		protected abstract string IconKey(Details type);
 
 		protected Details DetailsGot
 		{
@@ -171,7 +171,7 @@ namespace Dazzle.ResourceProvider
 							if (icon32file != null)
 								using (Bitmap source = new Bitmap(icon32file),
 									scaled = ScaleBitmap(source, 48))
-									ImageFile48 = ImageFileCache.Put(iconKey(Details.Icon48), scaled);
+									ImageFile48 = ImageFileCache.Put(IconKey(Details.Icon48), scaled);
 							else
 								Tracer.Icon.Error("Couldn't get a scaled size 48 image for resource \"{0}\"", RID);
 						}
@@ -190,7 +190,7 @@ namespace Dazzle.ResourceProvider
 							if (icon48file != null)
 								using (Bitmap source = new Bitmap(icon48file),
 									scaled = ScaleBitmap(source, 256))
-									ImageFile256 = ImageFileCache.Put(iconKey(Details.Icon256), scaled);
+									ImageFile256 = ImageFileCache.Put(IconKey(Details.Icon256), scaled);
 							else
 								Tracer.Icon.Error("Couldn't get a scaled size 256 image for resource \"{0}\"", RID);
 						}
@@ -208,7 +208,7 @@ namespace Dazzle.ResourceProvider
 							if (icon32file != null)
 								using (Bitmap source = new Bitmap(icon32file),
 									scaled = ScaleBitmap(source, 16))
-									ImageFile16 = ImageFileCache.Put(iconKey(Details.Icon16), scaled);
+									ImageFile16 = ImageFileCache.Put(IconKey(Details.Icon16), scaled);
 							else
 								Tracer.Icon.Error("Couldn't get a scaled size 16 image for resource \"{0}\"", RID);
 						}
@@ -217,20 +217,20 @@ namespace Dazzle.ResourceProvider
 			}
 		}
 
-		protected void CacheImage(Details id, System.Drawing.Image icon)
+		protected void CacheImage(Details id, Image icon)
 		{
-			if (id == Details.Icon16) ImageFile16 = ImageFileCache.Put(iconKey(id), icon);
-			else if (id == Details.Icon32) ImageFile32 = ImageFileCache.Put(iconKey(id), icon);
-			else if (id == Details.Icon48) ImageFile48 = ImageFileCache.Put(iconKey(id), icon);
-			else if (id == Details.Icon256) ImageFile256 = ImageFileCache.Put(iconKey(id), icon);
+			if (id == Details.Icon16) ImageFile16 = ImageFileCache.Put(IconKey(id), icon);
+			else if (id == Details.Icon32) ImageFile32 = ImageFileCache.Put(IconKey(id), icon);
+			else if (id == Details.Icon48) ImageFile48 = ImageFileCache.Put(IconKey(id), icon);
+			else if (id == Details.Icon256) ImageFile256 = ImageFileCache.Put(IconKey(id), icon);
 		}
 
 		protected void CacheImage(Details id, byte[] pngIconData)
 		{
-			if (id == Details.Icon16) ImageFile16 = ImageFileCache.Put(iconKey(id), pngIconData);
-			else if (id == Details.Icon32) ImageFile32 = ImageFileCache.Put(iconKey(id), pngIconData);
-			else if (id == Details.Icon48) ImageFile48 = ImageFileCache.Put(iconKey(id), pngIconData);
-			else if (id == Details.Icon256) ImageFile256 = ImageFileCache.Put(iconKey(id), pngIconData);
+			if (id == Details.Icon16) ImageFile16 = ImageFileCache.Put(IconKey(id), pngIconData);
+			else if (id == Details.Icon32) ImageFile32 = ImageFileCache.Put(IconKey(id), pngIconData);
+			else if (id == Details.Icon48) ImageFile48 = ImageFileCache.Put(IconKey(id), pngIconData);
+			else if (id == Details.Icon256) ImageFile256 = ImageFileCache.Put(IconKey(id), pngIconData);
 		}
 
 		private Details GetDetailsFromNetwork(Details requestedDetails, bool allowCredUI)
@@ -257,13 +257,13 @@ namespace Dazzle.ResourceProvider
 				return requestedDetails & ~detailsGot;
 
 			if (IsSet(detailsOnlyInCache, Details.Icon16))
-				ImageFile16 = ImageFileCache.Get(iconKey(Details.Icon16));
+				ImageFile16 = ImageFileCache.Get(IconKey(Details.Icon16));
 
 			if (IsSet(detailsOnlyInCache, Details.Icon32))
-				ImageFile32 = ImageFileCache.Get(iconKey(Details.Icon32));
+				ImageFile32 = ImageFileCache.Get(IconKey(Details.Icon32));
 
 			if (IsSet(detailsOnlyInCache, Details.Icon48))
-				ImageFile48 = ImageFileCache.Get(iconKey(Details.Icon48));
+				ImageFile48 = ImageFileCache.Get(IconKey(Details.Icon48));
 
 			uncheckedFromCache &= ~detailsOnlyInCache;
 
@@ -271,7 +271,7 @@ namespace Dazzle.ResourceProvider
 			return requestedDetails;
 		}
 
-		private static readonly System.Drawing.Bitmap noBitmap = new Bitmap(1, 1);
+		private static readonly Bitmap noBitmap = new Bitmap(1, 1);
 		private static Bitmap ScaleBitmap(Bitmap src, int newsize)
 		{
 			if (src == null || src == noBitmap)
@@ -456,7 +456,7 @@ namespace Dazzle.ResourceProvider
 				--availableThreads;
 			}
 
-			System.Action asyncWork = () =>
+			Action asyncWork = () =>
 			{
 				try
 				{

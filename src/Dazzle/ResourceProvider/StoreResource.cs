@@ -55,7 +55,7 @@ namespace Dazzle.ResourceProvider {
             }
         }
 
-        protected override string iconKey(Details type) {
+        protected override string IconKey(Details type) {
             return ImageFileCache.GetKey(RID + IconSize(type));
         }
 
