@@ -17,7 +17,7 @@ using Dazzle.Stubs;
 
 namespace Dazzle.Tests {
 	/// <summary>
-	/// Each test starts from an empty registry (kept under MONO_REGISTRY_PATH), with Dazzle's settings pointing
+	/// Each test starts from an empty registry (HKCU kept under the test run's HOME), with Dazzle's settings pointing
 	/// at the stand-in programs of stubs/, and a store stand-in serving stubs/StoreServer/data.
 	/// </summary>
 	public abstract class TestBase : IDisposable {
